@@ -13,6 +13,7 @@ namespace DicoTrans
 	{
 
 		private string fkeyhash ="";
+		private string[] fserver ={"203.0.113.2","203.0.113.3"};
 		private Regex htmlEx =new Regex("(?<tag>(?:(?:<[^>]+>)[\\s\\r\\n]*)+)(?<text>[^<>]+)",RegexOptions.Singleline);
 		private Regex attrEx =new Regex("(?<attr>alt|title)=(?:(?<quote>['\x22])(?<value>.*?)(?<!\\\\)\\k<quote>|(?<unquotedvalue>[^ >]+))",RegexOptions.IgnoreCase);
 		private Regex applyEx =new Regex("#\\$:(?<idx>\\d+):\\$#");
@@ -172,6 +173,11 @@ namespace DicoTrans
 			fkeyhash =keyHash;
 		}
 
+		public void setServer(string[] servers)
+		{
+			fserver =servers;
+		}
+
 		private string HankakuToZenkakuKatakana(string text)
 		{
 			string tempText=text;
@@ -185,10 +191,9 @@ namespace DicoTrans
 		public string Trans(string transText, string transType)
 		{
 
-			string[] server ={"203.0.113.2","203.0.113.3"};
 			Random rnd =new Random();
-			int serverNo =rnd.Next(0,2);
-			IPAddress serverIP =IPAddress.Parse(server[serverNo]);
+			int serverNo =rnd.Next(0,fserver.Length);
+			IPAddress serverIP =IPAddress.Parse(fserver[serverNo]);
 			IPEndPoint serverEnd =new IPEndPoint(serverIP, 8246);
 			Socket sock =new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 			if(debug)
