@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace DicoTrans.Tests
@@ -56,6 +59,32 @@ namespace DicoTrans.Tests
 			DicoTrans dico =new DicoTrans();
 			dico.setServer(new[]{"127.0.0.2"});
 			Assert.Throws<SocketException>(() => dico.Trans("猫", "ja-en"));
+		}
+
+		// a server that answers with reply, then closes before the rest
+		[Theory]
+		[InlineData("12")]
+		[InlineData("100\r\nBZh")]
+		public void TransThrowsWhenTheServerClosesTooSoon(string reply)
+		{
+			TcpListener listener =new TcpListener(IPAddress.Parse("127.0.0.3"), 8246);
+			listener.Start();
+			Task.Run(() =>
+			{
+				using(Socket client =listener.AcceptSocket())
+				{
+					listener.Stop();
+					client.Send(Encoding.ASCII.GetBytes(reply));
+					client.Shutdown(SocketShutdown.Send);
+					while(client.Receive(new byte[4096]) > 0)
+					{
+					}
+				}
+			});
+			DicoTrans dico =new DicoTrans();
+			dico.setServer(new[]{"127.0.0.3"});
+			Task<string> trans =Task.Run(() => dico.Trans("猫", "ja-en"));
+			Assert.Throws<AggregateException>(() => trans.Wait(10000));
 		}
 	}
 }

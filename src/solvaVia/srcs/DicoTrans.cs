@@ -225,7 +225,10 @@ namespace DicoTrans
 				String tmpString="";
 				while(true)
 				{
-					sock.Receive(tmpResult);
+					if(sock.Receive(tmpResult) == 0)
+					{
+						throw new Exception("connection closed");
+					}
 					if( (tmpResult[0] == 0x0d) || (tmpResult[0] == 0x0a) )
 					{
 						sock.Receive(tmpResult);
@@ -247,6 +250,10 @@ namespace DicoTrans
 				while(result_len > 0)
 				{
 					tmp =sock.Receive(buf);
+					if(tmp == 0)
+					{
+						throw new Exception("connection closed");
+					}
 					result_len -=tmp;
 					msin.Write(buf, 0, tmp);
 				}
