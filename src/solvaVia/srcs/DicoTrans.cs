@@ -181,7 +181,7 @@ namespace DicoTrans
 		private string HankakuToZenkakuKatakana(string text)
 		{
 			string tempText=text;
-			for(int i=0; i < (139); i++)
+			for(int i=0; i < dictHankakuToZenkakuKatakana.GetLength(0); i++)
 			{
 				tempText =tempText.Replace(dictHankakuToZenkakuKatakana[i,0], dictHankakuToZenkakuKatakana[i,1]);
 			}
@@ -261,9 +261,9 @@ namespace DicoTrans
 				msin.Position =0;
 				BZip2InputStream bin =new BZip2InputStream(msin);
 				MemoryStream msout2 =new MemoryStream();
-				tmp =bin.Read(buf,0,4096);
+				tmp =bin.Read(buf,0,buf.Length);
 				msout2.Write(buf, 0, tmp);
-				while((tmp=bin.Read(buf,0,4096)) > 0)
+				while((tmp=bin.Read(buf,0,buf.Length)) > 0)
 				{
 					msout2.Write(buf, 0, tmp);
 				}
