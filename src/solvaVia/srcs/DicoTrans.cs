@@ -214,11 +214,11 @@ namespace DicoTrans
 				BZip2OutputStream bout =new BZip2OutputStream(msout, 9);
 				bout.Write(trans, 0, trans.Length);
 				bout.Close();
-				byte[] parentByte =msout.ToArray();
-				byte[] bHeader = Encoding.Convert(Encoding.Unicode, Encoding.UTF8, Encoding.Unicode.GetBytes(fkeyhash + "\r\n" + transType + "\r\n" + Convert.ToString(parentByte.Length) + "\r\n"));
+				byte[] bBody =msout.ToArray();
+				byte[] bHeader = Encoding.Convert(Encoding.Unicode, Encoding.UTF8, Encoding.Unicode.GetBytes(fkeyhash + "\r\n" + transType + "\r\n" + Convert.ToString(bBody.Length) + "\r\n"));
 				byte[] bTerm =Encoding.Unicode.GetBytes("\r\n");
 				sock.Send(bHeader);
-				sock.Send(parentByte);
+				sock.Send(bBody);
 				sock.Send(bTerm);
 
 				byte[] tmpResult =new byte[0x1];
