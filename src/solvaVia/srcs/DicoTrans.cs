@@ -319,7 +319,6 @@ namespace DicoTrans
 			}
 			htmlParse(html);
 			string[] result =TransArray(fvalues.ToArray(),transType);
-			fvalues =null;
 			fvalues =new List<string>(result);
 			return htmlApplyResult();
 		}
